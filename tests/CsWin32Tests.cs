@@ -12,9 +12,14 @@ using Xunit;
 public class CsWin32Tests
 {
     // X releases a held key when the xdotool that pressed it exits, so one xdotool holds it.
+    private static Process Hold(string key, string seconds)
+    {
+        return Process.Start("xdotool", "keydown " + key + " sleep " + seconds + " keyup " + key);
+    }
+
     private static void Press(string key)
     {
-        Process.Start("xdotool", "keydown " + key + " sleep 0.3 keyup " + key).WaitForExit();
+        Hold(key, "0.3").WaitForExit();
     }
 
     private static bool WaitFor(Func<bool> condition)
@@ -61,7 +66,7 @@ public class CsWin32Tests
     [Fact]
     public void CsGetAsyncKeyStateIsTrueWhileTheKeyIsHeld()
     {
-        Process xdotool = Process.Start("xdotool", "keydown a sleep 1 keyup a");
+        Process xdotool = Hold("a", "1");
         Assert.True(WaitFor(() => CsW32API.CsGetAsyncKeyState(Keys.A)));
         xdotool.WaitForExit();
         Assert.False(CsW32API.CsGetAsyncKeyState(Keys.A));
