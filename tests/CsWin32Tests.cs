@@ -38,6 +38,14 @@ public class CsWin32Tests
         return item;
     }
 
+    // Presses the key and takes the press and the release that the monitor reports for it.
+    private static void PressAndExpect(BlockingCollection<Tuple<Keys, bool>> events, string key, Keys keycode)
+    {
+        Press(key);
+        Assert.Equal(Tuple.Create(keycode, true), Take(events));
+        Assert.Equal(Tuple.Create(keycode, false), Take(events));
+    }
+
     [Fact]
     public void ProfilesAreWrittenAndReadBack()
     {
@@ -79,9 +87,7 @@ public class CsWin32Tests
         CsKeyMonitor monitor = new CsKeyMonitor();
         monitor.CsKeyMonitorDetect += (sender, keycode, state) => events.Add(Tuple.Create(keycode, state));
         monitor.Start(Keys.F5);
-        Press("F5");
-        Assert.Equal(Tuple.Create(Keys.F5, true), Take(events));
-        Assert.Equal(Tuple.Create(Keys.F5, false), Take(events));
+        PressAndExpect(events, "F5", Keys.F5);
         monitor.Stop();
     }
 
@@ -92,18 +98,14 @@ public class CsWin32Tests
         CsKeyMonitor2 monitor = new CsKeyMonitor2();
         monitor.CsKeyMonitor2Detect += (sender, keycode, state) => events.Add(Tuple.Create(keycode, state));
         monitor.Start(new[] { (int)Keys.D1, (int)Keys.Space });
-        Press("1");
-        Assert.Equal(Tuple.Create(Keys.D1, true), Take(events));
-        Assert.Equal(Tuple.Create(Keys.D1, false), Take(events));
+        PressAndExpect(events, "1", Keys.D1);
         monitor.Pause();
         Thread.Sleep(200);
         Press("space");
         Thread.Sleep(200);
         Assert.Empty(events);
         monitor.Resume();
-        Press("space");
-        Assert.Equal(Tuple.Create(Keys.Space, true), Take(events));
-        Assert.Equal(Tuple.Create(Keys.Space, false), Take(events));
+        PressAndExpect(events, "space", Keys.Space);
         monitor.Stop();
     }
 
