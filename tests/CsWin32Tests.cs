@@ -85,8 +85,11 @@ public class CsWin32Tests
     {
         BlockingCollection<Tuple<Keys, bool>> events = new BlockingCollection<Tuple<Keys, bool>>();
         CsKeyMonitor monitor = new CsKeyMonitor();
-        monitor.CsKeyMonitorDetect += (sender, keycode, state) => events.Add(Tuple.Create(keycode, state));
         monitor.Start(Keys.F5);
+        // A press with no handler attached is passed over.
+        Press("F5");
+        Thread.Sleep(200);
+        monitor.CsKeyMonitorDetect += (sender, keycode, state) => events.Add(Tuple.Create(keycode, state));
         PressAndExpect(events, "F5", Keys.F5);
         monitor.Stop();
     }
@@ -96,8 +99,10 @@ public class CsWin32Tests
     {
         BlockingCollection<Tuple<Keys, bool>> events = new BlockingCollection<Tuple<Keys, bool>>();
         CsKeyMonitor2 monitor = new CsKeyMonitor2();
-        monitor.CsKeyMonitor2Detect += (sender, keycode, state) => events.Add(Tuple.Create(keycode, state));
         monitor.Start(new[] { (int)Keys.D1, (int)Keys.Space });
+        Press("1");
+        Thread.Sleep(200);
+        monitor.CsKeyMonitor2Detect += (sender, keycode, state) => events.Add(Tuple.Create(keycode, state));
         PressAndExpect(events, "1", Keys.D1);
         monitor.Pause();
         Thread.Sleep(200);

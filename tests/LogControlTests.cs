@@ -34,6 +34,15 @@ public class LogControlTests : IDisposable
         Assert.Matches(@"^\d\d.\d\d.\d\d\.\d{3} short$", lines[1]);
         Assert.Equal("none", lines[2]);
 
+        // A bare file name is in the current folder.
+        string bare = Guid.NewGuid() + ".log";
+        log.LogfileName = bare;
+        Assert.Equal(0, log.Logout("bare"));
+        Assert.Equal(0, new LogControl(bare, true).Logout("bare"));
+        Assert.Equal(2, File.ReadAllLines(bare).Length);
+        File.Delete(bare);
+        log.LogfileName = file;
+
         string missing = FileIn(Path.Combine("missing", "log.txt"));
         Assert.Equal(1, new LogControl(missing, true).Logout("off"));
         log.LogfileName = missing;

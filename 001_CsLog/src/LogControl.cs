@@ -41,7 +41,7 @@ namespace CsLog
                     string dir = Path.GetDirectoryName(m_logfnm);
                     // Only the directory is checked, not the file, because the append writer
                     // creates a missing file.
-                    m_blogout = Directory.Exists(dir);
+                    m_blogout = Directory.Exists(dir == "" ? "." : dir);
                 }
             }
         }
@@ -69,7 +69,7 @@ namespace CsLog
 
         /// <summary>
         /// When bsw is true, logging stays on only if the directory of logfnm exists at
-        /// construction time.
+        /// construction time; a bare file name is in the current folder.
         /// </summary>
         public LogControl(string logfnm, bool bsw)
         {
@@ -77,7 +77,7 @@ namespace CsLog
             m_blogout = bsw;
             if (bsw) {
                 string dir = Path.GetDirectoryName(logfnm);
-                m_blogout = Directory.Exists(dir);
+                m_blogout = Directory.Exists(dir == "" ? "." : dir);
             }
         }
         /// <summary>
@@ -143,8 +143,8 @@ namespace CsLog
             }
             // String output
             try {
-                // If writing fails, Close may flush again and throw, and that exception escapes
-                // instead of returning code 4.
+                // If writing fails, Close may flush again and throw; that is ignored, so code 4
+                // is returned.
                 sw.WriteLine(oline.ToString());
 
                 sw.Flush();
@@ -153,7 +153,7 @@ namespace CsLog
             catch (Exception e) {
                 retcd = 4;
                 exmsg = e.Message; ;
-                sw.Close();
+                try { sw.Close(); } catch { }
                 return retcd;
             }
             return 0;
@@ -204,7 +204,7 @@ namespace CsLog
                 sw.Close();
             }
             catch {
-                sw.Close();
+                try { sw.Close(); } catch { }
             }
         }
 
@@ -281,7 +281,7 @@ namespace CsLog
                 sw.Close();
             }
             catch {
-                sw.Close();
+                try { sw.Close(); } catch { }
                 return;
             }
         }
@@ -403,7 +403,7 @@ namespace CsLog
                 sw.Close();
             }
             catch {
-                sw.Close();
+                try { sw.Close(); } catch { }
                 return;
             }
         }
@@ -432,25 +432,30 @@ namespace CsLog
                 return 0;
             }
 
-            // wrcnt is the smaller of dumplen and the array length, so a dumplen past the end
-            // writes only what exists; a negative dumplen makes the Write call throw, and that
-            // exception is not caught here.
-            int wrcnt = Math.Min(dumplen, dumpd.Length);
-            BinaryWriter bw = new BinaryWriter(fs);
-            // dumptime
-            bw.Write(DateTime.Now.Ticks);
-            // length
-            bw.Write(wrcnt);
-            // data
-            bw.Write(dumpd, 0, wrcnt);
+            try {
+                // wrcnt is the smaller of dumplen and the array length, so a dumplen past the end
+                // writes only what exists; a negative dumplen makes the Write call throw, and that
+                // exception is not caught here, but the file is still closed.
+                int wrcnt = Math.Min(dumplen, dumpd.Length);
+                BinaryWriter bw = new BinaryWriter(fs);
+                // dumptime
+                bw.Write(DateTime.Now.Ticks);
+                // length
+                bw.Write(wrcnt);
+                // data
+                bw.Write(dumpd, 0, wrcnt);
 
-            // get FileSize
-            long flen = fs.Length;
+                // get FileSize
+                long flen = fs.Length;
 
-            bw.Close();
-            fs.Close();
+                bw.Close();
+                fs.Close();
 
-            return flen;
+                return flen;
+            }
+            finally {
+                fs.Close();
+            }
         }
 
         ///	<summary>
@@ -477,22 +482,27 @@ namespace CsLog
                 return 0;
             }
 
-            int wrcnt = Math.Min(dumplen, dumpd.Length);
-            BinaryWriter bw = new BinaryWriter(fs);
-            // dumptime
-            bw.Write(ticks);
-            // length
-            bw.Write(wrcnt);
-            // data
-            bw.Write(dumpd, 0, wrcnt);
+            try {
+                int wrcnt = Math.Min(dumplen, dumpd.Length);
+                BinaryWriter bw = new BinaryWriter(fs);
+                // dumptime
+                bw.Write(ticks);
+                // length
+                bw.Write(wrcnt);
+                // data
+                bw.Write(dumpd, 0, wrcnt);
 
-            // get FileSize
-            long flen = fs.Length;
+                // get FileSize
+                long flen = fs.Length;
 
-            bw.Close();
-            fs.Close();
+                bw.Close();
+                fs.Close();
 
-            return flen;
+                return flen;
+            }
+            finally {
+                fs.Close();
+            }
         }
 
         ///	<summary>
@@ -519,18 +529,23 @@ namespace CsLog
                 return 0;
             }
 
-            int wrcnt = Math.Min(dumplen, dumpd.Length);
-            BinaryWriter bw = new BinaryWriter(fs);
-            // data
-            bw.Write(dumpd, 0, wrcnt);
+            try {
+                int wrcnt = Math.Min(dumplen, dumpd.Length);
+                BinaryWriter bw = new BinaryWriter(fs);
+                // data
+                bw.Write(dumpd, 0, wrcnt);
 
-            // get FileSize
-            long flen = fs.Length;
+                // get FileSize
+                long flen = fs.Length;
 
-            bw.Close();
-            fs.Close();
+                bw.Close();
+                fs.Close();
 
-            return flen;
+                return flen;
+            }
+            finally {
+                fs.Close();
+            }
         }
     }
 }

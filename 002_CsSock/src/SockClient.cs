@@ -138,6 +138,7 @@ namespace CsSock
             }
 
             //Socketインスタンスの生成と接続先IPアドレス、ポートの設定.
+            Close();
             m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             //ソケットに有効なリモートアドレスを設定する.
@@ -176,6 +177,7 @@ namespace CsSock
             }
 
             //Socketインスタンスの生成と接続先IPアドレス、ポートの設定.
+            Close();
             m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             //バインドアドレスが指定されているなら、ソケットにローカルアドレスをバインドする.

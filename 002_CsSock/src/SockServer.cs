@@ -92,6 +92,7 @@ namespace CsSock
             }
 
             //Socketインスタンスの生成と初期化.
+            Close();
             m_sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             //ソケットにローカルアドレスをバインドする.
@@ -181,11 +182,21 @@ namespace CsSock
                 m_errMessage = e.Message;
                 return;
             }
-            // With no handler attached, the accepted socket is never wrapped or closed. The loop
-            // still re-arms for the next connection.
+            catch (SocketException e) {
+                // A connection that failed before it was accepted is skipped; accepting goes on.
+                m_errSource = e.Source;
+                m_errMessage = e.Message;
+                socServer.BeginAccept(new AsyncCallback(acceptCallback), socServer);
+                return;
+            }
+            // With no handler attached, the accepted socket is closed. The loop still re-arms
+            // for the next connection.
             if (SockServerAccept != null) {
                 CsSock.SockClient socli = new SockClient(socAccept, m_statebuff_size);
                 SockServerAccept(this, socli);
+            }
+            else {
+                socAccept.Close();
             }
             // Each accept posts the next one, so one StartAsyncAccept keeps accepting until the
             // socket is closed. An exception here is not caught.

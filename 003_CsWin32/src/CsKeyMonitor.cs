@@ -76,7 +76,7 @@ namespace CsWin32
                 if ((val != 0) && ((keysts&1) != 0))
                 {
                     prevState = true;
-                    CsKeyMonitorDetect(this, m_Keycode, true);
+                    if (CsKeyMonitorDetect != null) CsKeyMonitorDetect(this, m_Keycode, true);
                 }
                 else if (val == 0)
                 {
@@ -85,7 +85,7 @@ namespace CsWin32
                     if (prevState == true)
                     {
                         prevState = false;
-                        CsKeyMonitorDetect(this, m_Keycode, false);
+                        if (CsKeyMonitorDetect != null) CsKeyMonitorDetect(this, m_Keycode, false);
                     }
                 }
             }

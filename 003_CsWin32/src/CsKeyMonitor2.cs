@@ -106,13 +106,12 @@ namespace CsWin32
                     if ((val != 0) && ((keysts&1) != 0))
                     {
                         m_prevState[i] = true;
-                        // Raised with no null check, so a handler must be attached before Start.
-                        CsKeyMonitor2Detect(this, (Keys)m_Keycodes[i], true);
+                        if (CsKeyMonitor2Detect != null) CsKeyMonitor2Detect(this, (Keys)m_Keycodes[i], true);
                     }
                     else if ((val == 0) && (m_prevState[i] == true))
                     {
                         m_prevState[i] = false;
-                        CsKeyMonitor2Detect(this, (Keys)m_Keycodes[i], false);
+                        if (CsKeyMonitor2Detect != null) CsKeyMonitor2Detect(this, (Keys)m_Keycodes[i], false);
                     }
 
                 }

@@ -117,6 +117,8 @@ namespace CsWin32
             }
             PlaySound(fnm, IntPtr.Zero, fdwSound);
         }
+        // The array of the sound last played async; kept pinned until the next sound replaces it.
+        private static GCHandle m_sndHandle;
         public static void CsPlaySound(byte[] sndbuff, bool async)
         {
             uint fdwSound;
@@ -127,7 +129,10 @@ namespace CsWin32
             {
                 fdwSound |= 0x00000001;				/* SND_ASYNC */
             }
+            GCHandle prev = m_sndHandle;
+            m_sndHandle = async ? GCHandle.Alloc(sndbuff, GCHandleType.Pinned) : new GCHandle();
             sndPlaySound(sndbuff, fdwSound);
+            if (prev.IsAllocated) prev.Free();
         }
         #endregion
 
