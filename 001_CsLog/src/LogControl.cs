@@ -16,7 +16,7 @@ namespace CsLog
         /// 24 spaces match the width of the long timestamp (23 characters) plus its trailing space,
         /// so dump rows line up under the message text.
         /// </summary>
-        private const string m_spcLognFormat = "\r\n" +
+        private const string m_spcLongFormat = "\r\n" +
                                                        "                        "; // 24 spase
         /// <summary>
         /// 13 spaces match the 12-character short timestamp plus its trailing space.
@@ -243,7 +243,7 @@ namespace CsLog
             if (m_dateType == 2) {
                 oline.Append(DateTime.Now.ToString(m_timeLongFormat));
                 oline.Append(" ");
-                spcbuf = m_spcLognFormat;
+                spcbuf = m_spcLongFormat;
             }
             else if (m_dateType == 1) {
                 oline.Append(DateTime.Now.ToString(m_timeShortFormat));
@@ -319,7 +319,7 @@ namespace CsLog
             if (m_dateType == 2) {
                 oline.Append(DateTime.Now.ToString(m_timeLongFormat));
                 oline.Append(" ");
-                spcbuf = m_spcLognFormat;
+                spcbuf = m_spcLongFormat;
             }
             else if (m_dateType == 1) {
                 oline.Append(DateTime.Now.ToString(m_timeShortFormat));

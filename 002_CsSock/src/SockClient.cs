@@ -301,10 +301,10 @@ namespace CsSock
             }
             try {
                 if (bflag) {
-                    m_sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, 1);
+                    m_sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, 1);
                 }
                 else {
-                    m_sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug, 0);
+                    m_sock.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay, 0);
                 }
                 return 0;
             }
@@ -570,10 +570,10 @@ namespace CsSock
 
             try {
                 //接続処理終了の確認のためのメソッドの呼び出し
-                Socket socClinet = (Socket)ar.AsyncState;
+                Socket socClient = (Socket)ar.AsyncState;
                 // EndConnect throws if the connect failed. Handlers then get false instead of an
                 // exception on the callback thread.
-                socClinet.EndConnect(ar);
+                socClient.EndConnect(ar);
                 if (SockClientConnect != null) {
                     SockClientConnect(this, true);      //正常に接続できたとして呼び出し元に通知.
                 }

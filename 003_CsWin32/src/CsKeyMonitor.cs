@@ -12,7 +12,7 @@ namespace CsWin32
     public class CsKeyMonitor
     {
         [DllImport("user32.dll", CharSet = CharSet.Ansi)]
-        private extern static short GetAsyncKeyState(int vertkey);
+        private extern static short GetAsyncKeyState(int virtkey);
 
 
         public delegate void CsKeyMonitorDetectEventHandler(object sender, Keys keycode, bool state);

@@ -12,7 +12,7 @@ namespace CsWin32
     public class CsKeyMonitor2
     {
         [DllImport("user32.dll", CharSet = CharSet.Ansi)]
-        private extern static short GetAsyncKeyState(int vertkey);
+        private extern static short GetAsyncKeyState(int virtkey);
 
 
         public delegate void CsKeyMonitor2DetectEventHandler(object sender, Keys keycode, bool state);

@@ -18,7 +18,7 @@ namespace CsWin32
         [DllImport("user32.dll", CharSet = CharSet.Ansi)]
         private extern static int MessageBeep(uint n);
         [DllImport("user32.dll", CharSet = CharSet.Ansi)]
-        private extern static short GetAsyncKeyState(int vertkey);
+        private extern static short GetAsyncKeyState(int virtkey);
 
         [DllImport("user32.dll", CharSet = CharSet.Ansi)]
         private extern static IntPtr FindWindow(
