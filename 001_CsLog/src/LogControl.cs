@@ -121,7 +121,7 @@ namespace CsLog
                 retcd = 2;
                 // exmsg keeps only the last error and is not cleared on success, so read it only
                 // when the return code is not 0.
-                exmsg = e.Message; ;
+                exmsg = e.Message;
                 return retcd;
             }
             // Build a string. (No saving of date beacause of Time loss-)
@@ -138,7 +138,7 @@ namespace CsLog
             }
             catch (Exception e) {
                 retcd = 3;
-                exmsg = e.Message; ;
+                exmsg = e.Message;
                 return retcd;
             }
             // String output
@@ -152,7 +152,7 @@ namespace CsLog
             }
             catch (Exception e) {
                 retcd = 4;
-                exmsg = e.Message; ;
+                exmsg = e.Message;
                 try { sw.Close(); } catch { }
                 return retcd;
             }

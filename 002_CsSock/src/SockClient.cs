@@ -369,9 +369,9 @@ namespace CsSock
                 // 0, time at offset 4 and interval at offset 8. For example, 1, 10000 and 1000
                 // mean enabled, first probe after 10 s, then every 1 s.
                 byte[] tcp_keepalive = new byte[12];
-                BitConverter.GetBytes((int)onoff).CopyTo(tcp_keepalive, 0);
-                BitConverter.GetBytes((int)keepalivetime).CopyTo(tcp_keepalive, 4);
-                BitConverter.GetBytes((int)keepaliveinterval).CopyTo(tcp_keepalive, 8);
+                BitConverter.GetBytes(onoff).CopyTo(tcp_keepalive, 0);
+                BitConverter.GetBytes(keepalivetime).CopyTo(tcp_keepalive, 4);
+                BitConverter.GetBytes(keepaliveinterval).CopyTo(tcp_keepalive, 8);
                 m_sock.IOControl(IOControlCode.KeepAliveValues, tcp_keepalive, null);
                 return 0;
             }
@@ -578,7 +578,7 @@ namespace CsSock
                     SockClientConnect(this, true);      //正常に接続できたとして呼び出し元に通知.
                 }
             }
-            catch (System.Net.Sockets.SocketException e) {
+            catch (SocketException e) {
                 m_errSource = e.Source;
                 m_errMessage = e.Message;
                 if (SockClientConnect != null) {

@@ -122,7 +122,7 @@ namespace CsSock
             try {
                 // The interface index is converted to network byte order before being passed as
                 // the MulticastInterface option.
-                int nindex = (int)IPAddress.HostToNetworkOrder((Int32)index);
+                int nindex = IPAddress.HostToNetworkOrder(index);
                 m_sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, nindex);
                 return true;
             }
@@ -242,7 +242,7 @@ namespace CsSock
                 StateObject so = new StateObject(m_statebuff_size);
                 so.sock = m_sock;
 
-                EndPoint ep = (EndPoint)remoteEP;
+                EndPoint ep = remoteEP;
                 m_sock.BeginReceiveFrom(so.buffer, 0, so.BufferSize, SocketFlags.None,
                                         ref ep, new AsyncCallback(receiveCallback), so);
                 return true;
@@ -304,7 +304,7 @@ namespace CsSock
             byte[] recvbuff;
             try {
                 remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                ep = (EndPoint)remoteEP;
+                ep = remoteEP;
                 // A new endpoint is needed for each EndReceiveFrom because the ref argument is
                 // replaced with the sender's address.
                 nRet = soc.EndReceiveFrom(ar, ref ep);
@@ -340,7 +340,7 @@ namespace CsSock
                 // The same StateObject and buffer are reused for the next datagram. One
                 // StartAsyncReceive therefore keeps receiving until Close.
                 remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                ep = (EndPoint)remoteEP;
+                ep = remoteEP;
                 soc.BeginReceiveFrom(state.buffer, 0, state.BufferSize, SocketFlags.None,
                                     ref ep, new AsyncCallback(receiveCallback), state);
             }

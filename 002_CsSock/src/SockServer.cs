@@ -192,7 +192,7 @@ namespace CsSock
             // With no handler attached, the accepted socket is closed. The loop still re-arms
             // for the next connection.
             if (SockServerAccept != null) {
-                CsSock.SockClient socli = new SockClient(socAccept, m_statebuff_size);
+                SockClient socli = new SockClient(socAccept, m_statebuff_size);
                 SockServerAccept(this, socli);
             }
             else {
