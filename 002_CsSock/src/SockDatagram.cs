@@ -237,12 +237,11 @@ namespace CsSock
             try {
                 // Any address and port 0 only satisfy the ref endpoint argument. The real sender
                 // is read in the callback.
-                IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
+                EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
 
                 StateObject so = new StateObject(m_statebuff_size);
                 so.sock = m_sock;
 
-                EndPoint ep = remoteEP;
                 m_sock.BeginReceiveFrom(so.buffer, 0, so.BufferSize, SocketFlags.None,
                                         ref ep, new AsyncCallback(receiveCallback), so);
                 return true;
@@ -273,8 +272,7 @@ namespace CsSock
             }
 
             try {
-                int nRet = m_sock.SendTo(sendbuff, sendlen, SocketFlags.None, remoteEP);
-                return nRet;    //送信した長さで戻る.
+                return m_sock.SendTo(sendbuff, sendlen, SocketFlags.None, remoteEP);    //送信した長さで戻る.
             }
             catch (Exception e) {
                 m_errSource = e.Source;
@@ -298,13 +296,11 @@ namespace CsSock
             if (soc.Handle.ToInt32() < 0) {
                 return;
             }
-            IPEndPoint remoteEP;
             EndPoint ep;
             int nRet;
             byte[] recvbuff;
             try {
-                remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                ep = remoteEP;
+                ep = new IPEndPoint(IPAddress.Any, 0);
                 // A new endpoint is needed for each EndReceiveFrom because the ref argument is
                 // replaced with the sender's address.
                 nRet = soc.EndReceiveFrom(ar, ref ep);
@@ -339,8 +335,7 @@ namespace CsSock
             try {
                 // The same StateObject and buffer are reused for the next datagram. One
                 // StartAsyncReceive therefore keeps receiving until Close.
-                remoteEP = new IPEndPoint(IPAddress.Any, 0);
-                ep = remoteEP;
+                ep = new IPEndPoint(IPAddress.Any, 0);
                 soc.BeginReceiveFrom(state.buffer, 0, state.BufferSize, SocketFlags.None,
                                     ref ep, new AsyncCallback(receiveCallback), state);
             }

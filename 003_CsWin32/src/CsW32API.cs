@@ -198,8 +198,7 @@ namespace CsWin32
         {
             // Counts bytes in code page 932 (Shift-JIS), so a full-width character counts 2 and an
             // ASCII one counts 1.
-            byte[] ba = Encoding.GetEncoding(932).GetBytes(s);
-            return ba.Length;
+            return Encoding.GetEncoding(932).GetBytes(s).Length;
         }
         #endregion
 
@@ -216,8 +215,7 @@ namespace CsWin32
             // Returns every byte from istart (1-based) to the end, e.g. "ABC" with istart 2 gives
             // bytes 1..2, "BC". A start inside a double-byte character splits it and decodes to a
             // stray character.
-            string ss = Encoding.GetEncoding(932).GetString(ba, istart - 1, ba.Length - istart + 1);
-            return ss;
+            return Encoding.GetEncoding(932).GetString(ba, istart - 1, ba.Length - istart + 1);
         }
         public static string CsMidB(string s, int istart, int length)
         {
@@ -228,8 +226,7 @@ namespace CsWin32
             // Returns empty rather than a shorter tail when fewer than length bytes remain from
             // istart; e.g. 5 bytes, istart 4, length 3 leaves only 2, so the result is "".
             if (buff.Length - istart + 1 < length) return "";
-            string rets = Encoding.GetEncoding(932).GetString(buff, istart - 1, length);
-            return rets;
+            return Encoding.GetEncoding(932).GetString(buff, istart - 1, length);
         }
         #endregion
 
@@ -237,8 +234,7 @@ namespace CsWin32
         public static bool CsIsNumeric(string s)
         {
             double buff;
-            bool ret = double.TryParse(s, System.Globalization.NumberStyles.Any, null, out buff);
-            return ret;
+            return double.TryParse(s, System.Globalization.NumberStyles.Any, null, out buff);
         }
         #endregion
 
@@ -320,22 +316,19 @@ namespace CsWin32
         #region POST MESSAGE
         public static IntPtr CsFindWindow(string lpszClass, string lpszWindow)
         {
-            IntPtr hwnd = FindWindow(lpszClass, lpszWindow);
-            return hwnd;
+            return FindWindow(lpszClass, lpszWindow);
         }
 
         public static bool CsPostMessage(IntPtr hwnd, uint umsg, uint wParam, uint lParam)
         {
-            bool ret = PostMessage(hwnd, umsg, wParam, lParam);
-            return ret;
+            return PostMessage(hwnd, umsg, wParam, lParam);
         }
         public static bool CsPostCommandMessage(IntPtr hwnd, uint wParam, uint lParam)
         {
             // Posts WM_COMMAND without waiting; the return only says whether the message was
             // queued.
             uint WM_COMMAND = 0x0111;
-            bool ret = PostMessage(hwnd, WM_COMMAND, wParam, lParam);
-            return ret;
+            return PostMessage(hwnd, WM_COMMAND, wParam, lParam);
         }
         #endregion
 
